@@ -106,7 +106,7 @@ internal static class Program
                 if (exitCode == RelaunchExitCode)
                 {
                     // Host 希望重启（可能刚应用了更新），重新解析版本并拉起。
-                    if (++relaunch >= MaxRelaunches)
+                    if (++relaunch > MaxRelaunches)
                     {
                         log.Write($"重启次数已达上限（{MaxRelaunches}），停止。");
                         return 0;

@@ -92,14 +92,14 @@ public sealed class StubTests : IDisposable
     }
 
     [Fact]
-    public void ThreeRelaunchRequestsEndAfterThreeLaunchesWithoutCounting()
+    public void ThreeRelaunchesAreAllowedThenTheStubStopsWithoutCounting()
     {
         Host("versions/1.0", exitCode: 100);
         Write("versions/current.txt", "1.0");
         Write("state/failures.txt", "2");
 
         Assert.Equal(0, Run());
-        Assert.Equal(3, Lines("versions/1.0/args.txt").Length);
+        Assert.Equal(4, Lines("versions/1.0/args.txt").Length);
         Assert.Equal("2", Read("state/failures.txt"));
     }
 
